@@ -1,0 +1,204 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Collections.Generic;
+
+using QUADATO.Harness.Graphics;
+using QUADATO.Harness.Graphics.Geometrics;
+using QUADATO.Harness.Graphics.Geometrics.Geometries;
+using QUADATO.Harness.Graphics.Geometrics.Geometries.Volumetric;
+using QUADATO.Harness.Graphics.Serializers;
+using QUADATO.Harness.Graphics.Textures;
+using QUADATO.Harness.MathLib;
+
+namespace QUADATO.Harness.ImportExport
+{
+  /// <summary>
+  /// Holds one shell geometry and the native vertex/normal and index buffers used to build it.
+  /// </summary>
+  public class ConstructedGeometryHolder : global::System.IDisposable
+  {
+    private ImportedShellGeometry _geometry;
+    private unsafe VertexNormalHash* _vtxNormHash;
+    private unsafe IndexData* _idxData;
+    private unsafe SortedVertexNormalData* _vtxNormSortedData;
+    private int _lastVertexIndex;
+    private bool _hasTextureCoords;
+    /// <summary>
+    /// The index and sorted-normal buffers are freed only when the hash is non-null, so all three
+    /// are released together or not at all. Each pointer is nulled after it is freed, so a second
+    /// call does nothing.
+    /// </summary>
+    private unsafe void Release()
+    {
+      SortedVertexNormalData* vtxNormData;
+      IndexData* idxData;
+      
+      if (_vtxNormHash != null)
+      {
+        ModuleGlobals.DeleteVertexNormalHash(_vtxNormHash, 1u);
+        _vtxNormHash = null;
+        
+        idxData = _idxData;
+        
+        if (idxData != null)
+        {
+          ModuleGlobals.DestroyIndexData(idxData);
+          ModuleGlobals.delete((void*)idxData, 24);
+        }
+        _idxData = null;
+        
+        vtxNormData = _vtxNormSortedData;
+        
+        if (vtxNormData != null)
+        {
+          ModuleGlobals.DestroySortedVertexNormalData(vtxNormData);
+          ModuleGlobals.delete((void*)vtxNormData, 24);
+        }
+        _vtxNormSortedData = null;
+      }
+    }
+    public ImportedShellGeometry Geometry
+    {
+      get
+      {
+        return _geometry;
+      }
+    }
+    public bool HasTextureCoords
+    {
+      [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
+      get
+      {
+        return _hasTextureCoords;
+      }
+      [param: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
+      set
+      {
+        _hasTextureCoords = value;
+      }
+    }
+    [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+    protected virtual void Dispose([System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+    {
+      Release();
+    }
+    public void Dispose()
+    {
+      Dispose(true);
+      System.GC.SuppressFinalize((object)this);
+    }
+  }
+  
+  /// <summary>
+  /// Keeps one geometry holder per style index, so all faces sharing a style end up in a single
+  /// shell.
+  /// </summary>
+  public class StyledGeometryManager : global::System.IDisposable
+  {
+    private Dictionary<uint, ConstructedGeometryHolder> _geometries;
+    private ConstructedGeometryHolder _currentConstructedGeometryHolder;
+    private ISceneNodeSerializer _serializer;
+    private Matrix4 _matrix;
+    private bool _disposed;
+    public StyledGeometryManager(ISceneNodeSerializer serializer)
+    {
+      _geometries = new Dictionary<uint, ConstructedGeometryHolder>();
+      _serializer = serializer;
+      _disposed = false;
+    }
+    /// <summary>
+    /// The _disposed flag makes this idempotent. After it runs, _geometries is null, and any
+    /// further use of the manager throws.
+    /// </summary>
+    private void Release()
+    {
+      if (!_disposed)
+      {
+        _disposed = true;
+        _currentConstructedGeometryHolder = null;
+        _serializer = null;
+        _geometries.Clear();
+        _geometries = null;
+      }
+    }
+    /// <summary>
+    /// Makes the holder for this style current, creating and registering a new empty shell on first
+    /// use. A repeated index reuses the existing holder.
+    /// </summary>
+    public void SetCurrentGeometryByStyleIndex(uint styleIndex)
+    {
+      ConstructedGeometryHolder localCurrentConstructedGeometryHolder;
+      ConstructedGeometryHolder geometryHolder = null;
+      
+      if (_geometries.TryGetValue(styleIndex, out geometryHolder))
+      {
+        _currentConstructedGeometryHolder = geometryHolder;
+      }
+      else
+      {
+        localCurrentConstructedGeometryHolder = new ConstructedGeometryHolder(_serializer.CreateImportedShellGeometry());
+        _currentConstructedGeometryHolder = localCurrentConstructedGeometryHolder;
+        _geometries[styleIndex] = localCurrentConstructedGeometryHolder;
+      }
+    }
+    /// <summary>
+    /// Each shell gets its writers prepared before it streams and disposed right after. This order
+    /// is required because the writers are shared per geometry.
+    /// </summary>
+    public void SendToStreams()
+    {
+      Dictionary<uint, ConstructedGeometryHolder>.Enumerator geomEnumerator;
+      KeyValuePair<uint, ConstructedGeometryHolder> geomEntry;
+      
+      geomEnumerator = _geometries.GetEnumerator();
+      
+      if (geomEnumerator.MoveNext())
+      {
+        do
+        {
+          geomEntry = geomEnumerator.Current;
+          
+          _serializer.PrepareSharedGeometryWriters(geomEntry.Value.Geometry);
+          geomEntry.Value.SendToStreams();
+          geomEntry.Value.Geometry.DisposeWriters();
+        }
+        while (geomEnumerator.MoveNext());
+      }
+    }
+    public ConstructedGeometryHolder Current
+    {
+      get
+      {
+        return _currentConstructedGeometryHolder;
+      }
+    }
+    public Dictionary<uint, ConstructedGeometryHolder> Geometries
+    {
+      get
+      {
+        return _geometries;
+      }
+    }
+    public Matrix4 Matrix
+    {
+      get
+      {
+        return _matrix;
+      }
+      set
+      {
+        _matrix = value;
+      }
+    }
+    [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+    protected virtual void Dispose([System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+    {
+      Release();
+    }
+    public void Dispose()
+    {
+      Dispose(true);
+      System.GC.SuppressFinalize((object)this);
+    }
+  }
+}
