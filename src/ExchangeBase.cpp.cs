@@ -106,5 +106,42 @@ namespace QUADATO.Harness.ImportExport
       if (progressChangedHandler != null)
         progressChangedHandler(value0, value1);
     }
+    /// <summary>
+    /// Starts an exchange session with fresh progress state, and hands the five progress callbacks
+    /// and the cancel flag to the library. The handles keep the delegates alive until UnloadExchange.
+    /// </summary>
+    public unsafe void InitExchange()
+    {
+      _progressChangedEventArgs = new ProgressChangedEventArgs();
+      _progressCancelFlag = (int*)Marshal.AllocCoTaskMem(sizeof(int));
+      *_progressCancelFlag = 0;
+      ExchangeModel.Check(A3D.Initialize());
+      A3D.SetProgressCallbacks(Pin(new ProgressStartDelegate(ProgressStart), out _progressStartHandle),
+                               Pin(new ProgressSizeDelegate(ProgressSize), out _progressSizeHandle),
+                               Pin(new ProgressIncrementDelegate(ProgressIncrement), out _progressIncrementHandle),
+                               Pin(new ProgressEndDelegate(ProgressEnd), out _progressEndHandle),
+                               Pin(new ProgressTitleDelegate(ProgressTitle), out _progressTitleHandle),
+                               _progressCancelFlag);
+    }
+    /// <summary>
+    /// Ends the session, then frees the delegate handles and the cancel flag. A second call does
+    /// nothing.
+    /// </summary>
+    public unsafe void UnloadExchange()
+    {
+      if (_progressCancelFlag == null)
+        return;
+      A3D.Terminate();
+      foreach (var handle in new[] { _progressStartHandle, _progressSizeHandle, _progressIncrementHandle, _progressEndHandle, _progressTitleHandle })
+        ((GCHandle)handle).Free();
+      _progressStartHandle = _progressSizeHandle = _progressIncrementHandle = _progressEndHandle = _progressTitleHandle = null;
+      Marshal.FreeCoTaskMem((IntPtr)_progressCancelFlag);
+      _progressCancelFlag = null;
+    }
+    private static IntPtr Pin(Delegate callback, out ValueType handle)
+    {
+      handle = GCHandle.Alloc(callback);
+      return Marshal.GetFunctionPointerForDelegate(callback);
+    }
   }
 }

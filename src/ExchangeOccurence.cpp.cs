@@ -71,6 +71,10 @@ namespace QUADATO.Harness.ImportExport
     }
     public ExchangePart Part
     {
+      get
+      {
+        return _part;
+      }
       set
       {
         _part = value;
@@ -134,11 +138,11 @@ namespace QUADATO.Harness.ImportExport
       }
     }
     /// <summary>
-    /// Only passes the value down to the children; this occurrence's own StyleIndex is not set
-    /// here.
+    /// Sets the value on this occurrence's own StyleIndex and passes it down to every descendant.
     /// </summary>
     public void SetStyleIndexRecursive(uint? styleIndex)
     {
+      StyleIndex = styleIndex;
       foreach (var child in Occurences)
       {
         child.SetStyleIndexRecursive(styleIndex);

@@ -2,6 +2,8 @@ using System;
 
 namespace QUADATO.Harness.ImportExport
 {
+  public delegate void ProgressChangedHandler(object sender, ProgressChangedEventArgs e);
+
   /// <summary>
   /// Progress state passed to handlers. A handler sets Cancel to stop the import.
   /// </summary>

@@ -24,6 +24,54 @@ namespace QUADATO.Harness.ImportExport
     private int _lastVertexIndex;
     private bool _hasTextureCoords;
     /// <summary>
+    /// Makes the native buffers for the given empty shell.
+    /// </summary>
+    public unsafe ConstructedGeometryHolder(ImportedShellGeometry geometry)
+    {
+      _geometry = geometry;
+      _vtxNormHash = ModuleGlobals.CreateVertexNormalHash();
+      _idxData = (IndexData*)ModuleGlobals.allocate(sizeof(IndexData));
+      ModuleGlobals.CreateIndexData(_idxData);
+      _vtxNormSortedData = (SortedVertexNormalData*)ModuleGlobals.allocate(sizeof(SortedVertexNormalData));
+      ModuleGlobals.CreateSortedVertexNormalData(_vtxNormSortedData);
+      _lastVertexIndex = 0;
+    }
+    /// <summary>
+    /// Adds a triangle from nine coordinates and nine normal components. A corner whose vertex and
+    /// normal equal an earlier corner's takes that corner's index.
+    /// </summary>
+    public unsafe void AddFace(double* coords, double* normals)
+    {
+      for (int corner = 0; corner < 3; corner++)
+      {
+        double* p = coords + 3 * corner;
+        double* n = normals + 3 * corner;
+        var vertex = new VertexNormal { X = (float)p[0], Y = (float)p[1], Z = (float)p[2], NX = (float)n[0], NY = (float)n[1], NZ = (float)n[2] };
+        int index = ModuleGlobals.AddVertexNormal(_vtxNormHash, &vertex, _lastVertexIndex);
+        if (index == _lastVertexIndex)
+        {
+          ModuleGlobals.AppendVertexNormal(_vtxNormSortedData, &vertex);
+          _lastVertexIndex++;
+        }
+        ModuleGlobals.AppendIndex(_idxData, index);
+      }
+    }
+    /// <summary>
+    /// Writes the distinct vertices and their normals, in index order, and the triangle indices to
+    /// the shell's prepared writers.
+    /// </summary>
+    public unsafe void SendToStreams()
+    {
+      for (long i = 0; i < _vtxNormSortedData->Count; i++)
+      {
+        VertexNormal v = _vtxNormSortedData->Items[i];
+        _geometry.VerticeW.AddRange(new[] { v.X, v.Y, v.Z });
+        _geometry.NormalsW.AddRange(new[] { v.NX, v.NY, v.NZ });
+      }
+      for (long i = 0; i < _idxData->Count; i++)
+        _geometry.IndicesW.Add(_idxData->Items[i]);
+    }
+    /// <summary>
     /// The index and sorted-normal buffers are freed only when the hash is non-null, so all three
     /// are released together or not at all. Each pointer is nulled after it is freed, so a second
     /// call does nothing.
