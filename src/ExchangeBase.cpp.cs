@@ -53,15 +53,20 @@ namespace QUADATO.Harness.ImportExport
       _progressChangedEventArgs.Total = iSize;
     }
     /// <summary>
-    /// Current is the absolute position, not a delta. On cancel, UpdateProgress throws before the
-    /// native flag below is written.
+    /// Current is the absolute position, not a delta. On cancel, the exception stays here and the
+    /// native flag is written, so the library stops with status Canceled.
     /// </summary>
     public unsafe void ProgressIncrement(int i)
     {
       _progressChangedEventArgs.Current = i;
-      UpdateProgress();
-      if (_progressChangedEventArgs.Cancel)
+      try
+      {
+        UpdateProgress();
+      }
+      catch (CanceledImportException)
+      {
         *_progressCancelFlag = 1;
+      }
     }
     public void ProgressEnd()
     {

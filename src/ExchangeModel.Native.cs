@@ -41,10 +41,13 @@ namespace QUADATO.Harness.ImportExport
       }
     }
     /// <summary>
-    /// Turns a non-zero status of the exchange library into an ImportExportException with that Code.
+    /// Turns a non-zero status of the exchange library into an ImportExportException with that Code,
+    /// and Canceled into CanceledImportException.
     /// </summary>
     internal static void Check(int status)
     {
+      if (status == A3D.Canceled)
+        throw new CanceledImportException();
       if (status != A3D.Ok)
         throw new ImportExportException("The exchange library failed with status " + status + ".") { Code = status };
     }

@@ -142,6 +142,7 @@ namespace QUADATO.Harness.ImportExport {
                           string name) {
             Init();
             ExchangeModel model = new ExchangeModel();
+            Exception error = null;
             try {
                 /* create an occurrence that is used as root */
                 ExchangeOccurence occ = new ExchangeOccurence();
@@ -201,6 +202,7 @@ namespace QUADATO.Harness.ImportExport {
             }
             catch (Exception e) {
                 Debug.WriteLine(e.ToString());
+                error = e;
             }
             // Every model created by ShapeToModel is disposed here, before the root model, and
             // then the list is emptied so a later Write starts clean.
@@ -214,6 +216,9 @@ namespace QUADATO.Harness.ImportExport {
             // The exchange layer is unloaded last, after every model made through it has been
             // disposed.
             Unload();
+            // The error is passed on to the caller once everything above is released.
+            if (error != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(error);
         }
 
         public ExchangeOccurence ProcessNode(ExportNode parent) {

@@ -59,7 +59,8 @@ namespace QUADATO.Harness.ImportExport
         node.Style = GetStyle(occurence.StyleIndex.Value);
 
       _progressChangedEventArgs.ItemText = occurence.Name;
-      ProgressIncrement(_progressChangedEventArgs.Current + 1);
+      _progressChangedEventArgs.Current++;
+      UpdateProgress();
 
       // shells, one per style index of the part's faces
       if (occurence.Part != null)
@@ -137,8 +138,6 @@ namespace QUADATO.Harness.ImportExport
       {
         foreach (var manager in _geometryDict.Values)
         {
-          foreach (var holder in manager.Geometries.Values)
-            holder.Dispose();
           manager.Dispose();
         }
         _geometryDict.Clear();

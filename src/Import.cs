@@ -41,22 +41,27 @@ namespace QUADATO.Harness.ImportExport
     void ReadHoopsMVO(string path, out SceneNode root, ISceneNodeSerializer serializer, TesselationQuality quality, Units unit)
     {
       var segment = new Segment("?Include Library/import");
-      segment.Read(path);
-      segment.CollapseMatrices();
-      segment.MergeShells();
-      segment.ExpandIncludes();
+      try
+      {
+        segment.Read(path);
+        segment.CollapseMatrices();
+        segment.MergeShells();
+        segment.ExpandIncludes();
 
-      _nodeDict = new Dictionary<long, SceneNode>();
+        _nodeDict = new Dictionary<long, SceneNode>();
 
-      _root = SceneNode.CreateNewNode(_context);
-      _root.Name = "hep_import_root";
-      var child = ExtractSegment(segment);
-      child.Name = Path.GetFileName(path);
-      _root.SubNodes.Add(child);
-
-      // The segment tree is deleted once the scene nodes have been built, so no segment keys are
-      // used after this point.
-      DestroySegment(segment);
+        _root = SceneNode.CreateNewNode(_context);
+        _root.Name = "hep_import_root";
+        var child = ExtractSegment(segment);
+        child.Name = Path.GetFileName(path);
+        _root.SubNodes.Add(child);
+      }
+      finally
+      {
+        // The segment tree is deleted once the scene nodes have been built, or the read has failed,
+        // so no segment keys are used after this point.
+        DestroySegment(segment);
+      }
       var segment2 = new Segment("?Include Library/vrml");
       segment2.Delete();
 

@@ -155,8 +155,8 @@ namespace QUADATO.Harness.ImportExport
       _disposed = false;
     }
     /// <summary>
-    /// The _disposed flag makes this idempotent. After it runs, _geometries is null, and any
-    /// further use of the manager throws.
+    /// The _disposed flag makes this idempotent. It disposes every holder's native buffers. After it
+    /// runs, _geometries is null, and any further use of the manager throws.
     /// </summary>
     private void Release()
     {
@@ -165,6 +165,8 @@ namespace QUADATO.Harness.ImportExport
         _disposed = true;
         _currentConstructedGeometryHolder = null;
         _serializer = null;
+        foreach (var holder in _geometries.Values)
+          holder.Dispose();
         _geometries.Clear();
         _geometries = null;
       }

@@ -123,7 +123,7 @@ public class JobTests : IDisposable
     Assert.Equal(2, lines.Count(l => l.StartsWith("tri ")));
     foreach (string name in new[] { "scene.txt", "scene.STP" })
     {
-      new Export().Write(PathOf(name), nodes, "scene");
+      Assert.Throws<ImportExportException>(() => new Export().Write(PathOf(name), nodes, "scene"));
       Assert.False(File.Exists(PathOf(name)));
     }
   }
@@ -237,6 +237,18 @@ public class JobTests : IDisposable
     cancelling.OnProgressChanged += (sender, e) => e.Cancel = true;
     Assert.Throws<CanceledImportException>(() => Read(PathOf("scene.jt"), cancelling));
     Assert.True(cancelling._progressCancelFlag == null);
+    // The library itself is told to cancel, and no exception crosses its frames.
+    cancelling.InitExchange();
+    try
+    {
+      void* modelFile;
+      fixed (byte* path = System.Text.Encoding.UTF8.GetBytes(PathOf("scene.jt") + "\0"))
+        Assert.Equal(A3D.Canceled, A3D.LoadModelFile((sbyte*)path, 1, 0, &modelFile));
+    }
+    finally
+    {
+      cancelling.UnloadExchange();
+    }
     Assert.Single(All(Read(PathOf("scene.jt"))), n => n.RenderableType == RENDERABLE_TYPE.RENDERABLE_SHELL);
   }
 }
