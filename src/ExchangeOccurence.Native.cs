@@ -40,11 +40,13 @@ namespace QUADATO.Harness.ImportExport
     }
     /// <summary>
     /// Creates the native occurrence from this wrapper, its children first: name, matrix, part,
-    /// style index, and the user properties as name/value attributes.
+    /// style index, and the user properties as name/value attributes. A wrapper built before frees
+    /// that build first.
     /// </summary>
     internal unsafe void* Build()
     {
-      Destruct();
+      if (_occurenceData != null)
+        Destruct();
       int count = Occurences.Count;
       _internalOccurenceList = (void**)Marshal.AllocCoTaskMem(count * sizeof(void*));
       for (int i = 0; i < count; i++)
