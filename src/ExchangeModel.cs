@@ -32,7 +32,7 @@ namespace QUADATO.Harness.ImportExport
         Occurences.Add(occurence);
       }
     }
-    protected virtual void Dispose([System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
       if (disposing)
         Destruct();

@@ -148,7 +148,7 @@ namespace QUADATO.Harness.ImportExport
         child.SetStyleIndexRecursive(styleIndex);
       }
     }
-    protected virtual void Dispose([System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
       if (disposing)
         Destruct();

@@ -243,8 +243,7 @@ namespace QUADATO.Harness.ImportExport
     /// Chooses the reader by file extension. The match is case-sensitive, so ".STL" goes to the
     /// exchange path.
     /// </summary>
-    [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-    public void Read(LoadingContext context, string path, out SceneNode root, ISceneNodeSerializer serializer, TesselationQuality quality, Units unit, [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool saveBrep)
+    public void Read(LoadingContext context, string path, out SceneNode root, ISceneNodeSerializer serializer, TesselationQuality quality, Units unit, bool saveBrep)
     {
       _serializer = serializer;
       _saveBrep = saveBrep;

@@ -61,12 +61,10 @@ namespace QUADATO.Harness.ImportExport
     }
     public bool Cancel
     {
-      [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
       get
       {
         return _cancel;
       }
-      [param: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
       set
       {
         _cancel = value;
@@ -74,12 +72,10 @@ namespace QUADATO.Harness.ImportExport
     }
     public bool Infinite
     {
-      [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
       get
       {
         return _infinite;
       }
-      [param: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
       set
       {
         _infinite = value;

@@ -114,19 +114,16 @@ namespace QUADATO.Harness.ImportExport
     }
     public bool HasTextureCoords
     {
-      [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
       get
       {
         return _hasTextureCoords;
       }
-      [param: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
       set
       {
         _hasTextureCoords = value;
       }
     }
-    [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-    protected virtual void Dispose([System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
       Release();
     }
@@ -240,8 +237,7 @@ namespace QUADATO.Harness.ImportExport
         _matrix = value;
       }
     }
-    [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-    protected virtual void Dispose([System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
       Release();
     }

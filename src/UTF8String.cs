@@ -29,8 +29,7 @@ namespace QUADATO.Harness.ImportExport
     {
       return System.Text.Encoding.UTF8.GetString(_bytes);
     }
-    [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
-    protected virtual void Dispose([System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] bool disposing)
+    protected virtual void Dispose(bool disposing)
     {
       Release();
     }
