@@ -96,12 +96,12 @@ namespace QUADATO.Harness.ImportExport
       [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
       add
       {
-        OnProgressChangedEvent = (ProgressChangedHandler) global::System.Delegate.Combine((global::System.Delegate) OnProgressChangedEvent, (global::System.Delegate) value);
+        OnProgressChangedEvent = (ProgressChangedHandler) global::System.Delegate.Combine(OnProgressChangedEvent, value);
       }
       [System.Runtime.CompilerServices.MethodImplAttribute(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
       remove
       {
-        OnProgressChangedEvent = (ProgressChangedHandler) global::System.Delegate.Remove((global::System.Delegate) OnProgressChangedEvent, (global::System.Delegate) value);
+        OnProgressChangedEvent = (ProgressChangedHandler) global::System.Delegate.Remove(OnProgressChangedEvent, value);
       }
     }
     [System.Runtime.CompilerServices.SpecialName]

@@ -40,7 +40,7 @@ namespace QUADATO.Harness.ImportExport
     public void Dispose()
     {
       Dispose(true);
-      System.GC.SuppressFinalize((object)this);
+      System.GC.SuppressFinalize(this);
     }
   }
 }

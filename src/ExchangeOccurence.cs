@@ -27,8 +27,7 @@ namespace QUADATO.Harness.ImportExport
       _occurenceData = null;
       _part = null;
       _childOccurences = null;
-      Matrix4 matrix = Matrix4.Identity;
-      _matrix = matrix;
+      _matrix = Matrix4.Identity;
     }
     public unsafe ExchangeOccurence(void* pOccurence)
     {
@@ -36,8 +35,7 @@ namespace QUADATO.Harness.ImportExport
       _occurenceData = null;
       _part = null;
       _childOccurences = null;
-      Matrix4 matrix = Matrix4.Identity;
-      _matrix = matrix;
+      _matrix = Matrix4.Identity;
     }
     /// <summary>
     /// Appends to the existing list. When none exists, the node's list is adopted by reference and
@@ -48,7 +46,7 @@ namespace QUADATO.Harness.ImportExport
       if (scenenode != null && scenenode.UserProperties != null)
       {
         if (_properties != null)
-          _properties.AddRange((IEnumerable<Property>)scenenode.UserProperties);
+          _properties.AddRange(scenenode.UserProperties);
         else
           _properties = scenenode.UserProperties;
       }
@@ -59,12 +57,10 @@ namespace QUADATO.Harness.ImportExport
     /// </summary>
     public void AddUserProperties(PropertyList properties)
     {
-      PropertyList local;
       if (properties != null)
       {
-        local = _properties;
-        if (local != null)
-          local.AddRange((IEnumerable<Property>)properties);
+        if (_properties != null)
+          _properties.AddRange(properties);
         else
           _properties = properties;
       }
@@ -156,7 +152,7 @@ namespace QUADATO.Harness.ImportExport
     public void Dispose()
     {
       Dispose(true);
-      System.GC.SuppressFinalize((object)this);
+      System.GC.SuppressFinalize(this);
     }
   }
 }

@@ -103,8 +103,7 @@ namespace QUADATO.Harness.ImportExport {
             Matrix4 matTrans = Matrix4.FromRotation(mat.Rotation);
             Vector3 vecTrans = mat.Translation;
             Matrix4 matTransl = Matrix4.FromTranslation(1000 * vecTrans);
-            Matrix4 m4 = matTransl * matTrans;
-            occ4.Matrix = m4;
+            occ4.Matrix = matTransl * matTrans;
 
             occ4.AddOccurence(occ1);
             occ4.AddOccurence(occ2);
@@ -130,8 +129,7 @@ namespace QUADATO.Harness.ImportExport {
             var s = Matrix4.FromScale((Vector3)(Point3.Ones * 0.003f));
             var r = Matrix4.FromRotation(mat.Rotation);
             var v = mat.Translation;
-            var v4 = Matrix4.FromTranslation(1000 * v) * r * s;
-            occ2.Matrix = v4;
+            occ2.Matrix = Matrix4.FromTranslation(1000 * v) * r * s;
 
             occ2.AddOccurence(occ1);
             occ.AddOccurence(occ2);
@@ -206,10 +204,10 @@ namespace QUADATO.Harness.ImportExport {
             }
             // Every model created by ShapeToModel is disposed here, before the root model, and
             // then the list is emptied so a later Write starts clean.
-            foreach (IDisposable exchangeModel in _modelList)
+            foreach (ExchangeModel exchangeModel in _modelList)
                 exchangeModel?.Dispose();
             _modelList.Clear();
-            ((IDisposable)model)?.Dispose();
+            model.Dispose();
             // The 1000 factor is applied to translation only, never to rotation or scale. A node
             // at (0.5, 0, 0) is placed at (500, 0, 0) in the exported file.
             GC.Collect();
@@ -229,28 +227,23 @@ namespace QUADATO.Harness.ImportExport {
             // translation of (0.002, 0, 0) and a 90° turn, the occurrence carries the turn plus an
             // offset of (2, 0, 0).
             Matrix4 matTransl = Matrix4.FromTranslation(1000 * vecTrans);
-            Matrix4 m4 = matTransl * matRot;
-            occ.Matrix = m4;
+            occ.Matrix = matTransl * matRot;
             string nodeName = parent.Name;
             if (nodeName != null) {
-                string strEmpty = "";
                 // Trim runs first, then newlines become spaces, and carriage returns and form
                 // feeds are dropped. For example, "A\r\nB " becomes "A B".
-                occ.Name = nodeName.Trim().Replace("\n", " ").Replace("\r", strEmpty).Replace("\f",
-                    strEmpty);
+                occ.Name = nodeName.Trim().Replace("\n", " ").Replace("\r", "").Replace("\f", "");
                 _progressChangedEventArgs.ItemText = nodeName;
             }
             if (parent.Node != null) {
                 if (parent.Node.Style != null) {
                     // A style index is assigned only when the node has a style. Otherwise the
                     // occurrence keeps its default style index.
-                    UInt32 styleIndex = GetStyleIndex(parent.Node.Style);
-                    occ.StyleIndex = styleIndex;
+                    occ.StyleIndex = GetStyleIndex(parent.Node.Style);
                 }
                 // The scene subtree starts from identity, because the node's own placement is
                 // already in occ.Matrix.
-                Matrix4 m = Matrix4.Identity;
-                ProcessSceneNode(occ, parent.Node, m, parent.ExportCS);
+                ProcessSceneNode(occ, parent.Node, Matrix4.Identity, parent.ExportCS);
             }
             foreach (ExportNode child in parent.SubNodes) {
                 ExchangeOccurence occ1 = ProcessNode(child);
@@ -269,9 +262,9 @@ namespace QUADATO.Harness.ImportExport {
         /// </summary>
         public void ProcessSceneNode(ExchangeOccurence occ,
                                      SceneNode parent,
-                                     QUADATO.Harness.MathLib.Matrix4 mat,
+                                     Matrix4 mat,
                                      bool exportCS) {
-            int visible = 0;
+            bool visible;
             if (!parent.IsVisible)
                 return;
 
@@ -300,20 +293,17 @@ namespace QUADATO.Harness.ImportExport {
                 }
             } else {
                 foreach (Geometry1 geo in parent.Geometries) {
-                    Matrix4 network = parent.Matrix;
-                    var child = ProcessGeometry(geo, parent, network);
+                    var child = ProcessGeometry(geo, parent, parent.Matrix);
                     if (child != null) {
                         if (!parent.Renderable.DisabledActions.HasFlag(RenderableActionType.Display) && !parent.Renderable.DisabledActions.HasFlag(RenderableActionType.Display | RenderableActionType.Snap | RenderableActionType.Shading))
-                            visible = 0;
+                            visible = false;
                         else
-                            visible = 1;
-                        bool vis = Convert.ToBoolean(visible);
-                        if (vis) {
+                            visible = true;
+                        if (visible) {
                             Matrix4 matRot = Matrix4.FromRotation(mat.Rotation);
                             Vector3 vecTrans = mat.Translation;
                             Matrix4 matTransl = Matrix4.FromTranslation(1000 * vecTrans);
-                            Matrix4 m4 = matTransl * matRot;
-                            child.Matrix = m4;
+                            child.Matrix = matTransl * matRot;
                         } else {
                             // In this branch the scale of the node's net matrix is kept and
                             // applied first, before the rotation and the 1000-scaled translation.
@@ -322,8 +312,7 @@ namespace QUADATO.Harness.ImportExport {
                             Matrix4 matRotat = Matrix4.FromRotation(mat.Rotation);
                             Vector3 vecTrans = mat.Translation;
                             Matrix4 matTransl = Matrix4.FromTranslation(1000 * vecTrans);
-                            Matrix4 m4 = matTransl * matRotat * scaleTrans;
-                            child.Matrix = m4;
+                            child.Matrix = matTransl * matRotat * scaleTrans;
                         }
                         occ.AddOccurence(child);
                     }

@@ -91,8 +91,7 @@ namespace QUADATO.Harness.ImportExport
       // matrix
       if (parentSegment.Matrix.IsValid())
       {
-        Matrix4 matrix = parentSegment.Matrix;
-        node.Matrix = matrix;
+        node.Matrix = parentSegment.Matrix;
       }
 
       // A segment with children or includes becomes a group; any other segment is treated as a
@@ -215,8 +214,7 @@ namespace QUADATO.Harness.ImportExport
       // includes
       foreach (var include in parentSegment.Includes)
       {
-        Segment includeSegment = include.IncludeSegment;
-        DestroySegment(includeSegment);
+        DestroySegment(include.IncludeSegment);
       }
 
       // children
@@ -249,7 +247,7 @@ namespace QUADATO.Harness.ImportExport
       _saveBrep = saveBrep;
       _context = context;
 
-      string ext = System.IO.Path.GetExtension(path);
+      string ext = Path.GetExtension(path);
 
       if (new List<string> { ".hsf", ".hmf", ".ply", ".stl", ".wrl" }.Contains(ext))
       {
@@ -265,15 +263,15 @@ namespace QUADATO.Harness.ImportExport
         }
         catch (System.AccessViolationException hex1)
         {
-          QUADATO.Harness.Core.GlobalExceptionHandler.RequestGracefulDeparture(hex1);
+          GlobalExceptionHandler.RequestGracefulDeparture(hex1);
         }
         catch (System.StackOverflowException hex2)
         {
-          QUADATO.Harness.Core.GlobalExceptionHandler.RequestGracefulDeparture(hex2);
+          GlobalExceptionHandler.RequestGracefulDeparture(hex2);
         }
         catch (System.Runtime.InteropServices.SEHException seHex)
         {
-          QUADATO.Harness.Core.GlobalExceptionHandler.RequestGracefulDeparture(seHex);
+          GlobalExceptionHandler.RequestGracefulDeparture(seHex);
         }
         finally
         {

@@ -78,29 +78,22 @@ namespace QUADATO.Harness.ImportExport
     /// </summary>
     private unsafe void Release()
     {
-      SortedVertexNormalData* vtxNormData;
-      IndexData* idxData;
-      
       if (_vtxNormHash != null)
       {
         ModuleGlobals.DeleteVertexNormalHash(_vtxNormHash, 1u);
         _vtxNormHash = null;
         
-        idxData = _idxData;
-        
-        if (idxData != null)
+        if (_idxData != null)
         {
-          ModuleGlobals.DestroyIndexData(idxData);
-          ModuleGlobals.delete((void*)idxData, 24);
+          ModuleGlobals.DestroyIndexData(_idxData);
+          ModuleGlobals.delete(_idxData, sizeof(IndexData));
         }
         _idxData = null;
         
-        vtxNormData = _vtxNormSortedData;
-        
-        if (vtxNormData != null)
+        if (_vtxNormSortedData != null)
         {
-          ModuleGlobals.DestroySortedVertexNormalData(vtxNormData);
-          ModuleGlobals.delete((void*)vtxNormData, 24);
+          ModuleGlobals.DestroySortedVertexNormalData(_vtxNormSortedData);
+          ModuleGlobals.delete(_vtxNormSortedData, sizeof(SortedVertexNormalData));
         }
         _vtxNormSortedData = null;
       }
@@ -130,7 +123,7 @@ namespace QUADATO.Harness.ImportExport
     public void Dispose()
     {
       Dispose(true);
-      System.GC.SuppressFinalize((object)this);
+      System.GC.SuppressFinalize(this);
     }
   }
   
@@ -174,18 +167,14 @@ namespace QUADATO.Harness.ImportExport
     /// </summary>
     public void SetCurrentGeometryByStyleIndex(uint styleIndex)
     {
-      ConstructedGeometryHolder localCurrentConstructedGeometryHolder;
-      ConstructedGeometryHolder geometryHolder = null;
-      
-      if (_geometries.TryGetValue(styleIndex, out geometryHolder))
+      if (_geometries.TryGetValue(styleIndex, out ConstructedGeometryHolder geometryHolder))
       {
         _currentConstructedGeometryHolder = geometryHolder;
       }
       else
       {
-        localCurrentConstructedGeometryHolder = new ConstructedGeometryHolder(_serializer.CreateImportedShellGeometry());
-        _currentConstructedGeometryHolder = localCurrentConstructedGeometryHolder;
-        _geometries[styleIndex] = localCurrentConstructedGeometryHolder;
+        _currentConstructedGeometryHolder = new ConstructedGeometryHolder(_serializer.CreateImportedShellGeometry());
+        _geometries[styleIndex] = _currentConstructedGeometryHolder;
       }
     }
     /// <summary>
@@ -194,22 +183,11 @@ namespace QUADATO.Harness.ImportExport
     /// </summary>
     public void SendToStreams()
     {
-      Dictionary<uint, ConstructedGeometryHolder>.Enumerator geomEnumerator;
-      KeyValuePair<uint, ConstructedGeometryHolder> geomEntry;
-      
-      geomEnumerator = _geometries.GetEnumerator();
-      
-      if (geomEnumerator.MoveNext())
+      foreach (ConstructedGeometryHolder holder in _geometries.Values)
       {
-        do
-        {
-          geomEntry = geomEnumerator.Current;
-          
-          _serializer.PrepareSharedGeometryWriters(geomEntry.Value.Geometry);
-          geomEntry.Value.SendToStreams();
-          geomEntry.Value.Geometry.DisposeWriters();
-        }
-        while (geomEnumerator.MoveNext());
+        _serializer.PrepareSharedGeometryWriters(holder.Geometry);
+        holder.SendToStreams();
+        holder.Geometry.DisposeWriters();
       }
     }
     public ConstructedGeometryHolder Current
@@ -244,7 +222,7 @@ namespace QUADATO.Harness.ImportExport
     public void Dispose()
     {
       Dispose(true);
-      System.GC.SuppressFinalize((object)this);
+      System.GC.SuppressFinalize(this);
     }
   }
 }

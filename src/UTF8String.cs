@@ -12,10 +12,8 @@ namespace QUADATO.Harness.ImportExport
     /// </summary>
     public UTF8String(string str)
     {
-      byte[] bytes = System.Text.Encoding.UTF8.GetBytes(str);
-      _bytes = bytes;
-      System.Runtime.InteropServices.GCHandle gcHandleRetval = System.Runtime.InteropServices.GCHandle.Alloc((object) bytes, System.Runtime.InteropServices.GCHandleType.Pinned);
-      gcHandle = (System.ValueType) gcHandleRetval;
+      _bytes = System.Text.Encoding.UTF8.GetBytes(str);
+      gcHandle = GCHandle.Alloc(_bytes, GCHandleType.Pinned);
     }
     [System.Runtime.CompilerServices.SpecialName]
     public string op_Implicit()
@@ -40,7 +38,7 @@ namespace QUADATO.Harness.ImportExport
     public void Dispose()
     {
       Dispose(true);
-      System.GC.SuppressFinalize((object)this);
+      System.GC.SuppressFinalize(this);
     }
   }
 }
