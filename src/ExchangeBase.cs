@@ -105,11 +105,11 @@ namespace QUADATO.Harness.ImportExport
       }
     }
     [System.Runtime.CompilerServices.SpecialName]
-    protected void raise_OnProgressChanged(object value0, ProgressChangedEventArgs value1)
+    protected void raise_OnProgressChanged(object sender, ProgressChangedEventArgs e)
     {
       var progressChangedHandler = OnProgressChangedEvent;
       if (progressChangedHandler != null)
-        progressChangedHandler(value0, value1);
+        progressChangedHandler(sender, e);
     }
     /// <summary>
     /// Starts an exchange session with fresh progress state, and hands the five progress callbacks

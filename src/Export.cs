@@ -100,10 +100,10 @@ namespace QUADATO.Harness.ImportExport {
             occ4.Name = parent.Name;
             // The marker group takes the node's rotation and its 1000-scaled translation, so the
             // three axes sit at the coordinate system's place in the export.
-            Matrix4 matTrans = Matrix4.FromRotation(mat.Rotation);
+            Matrix4 matRot = Matrix4.FromRotation(mat.Rotation);
             Vector3 vecTrans = mat.Translation;
             Matrix4 matTransl = Matrix4.FromTranslation(1000 * vecTrans);
-            occ4.Matrix = matTransl * matTrans;
+            occ4.Matrix = matTransl * matRot;
 
             occ4.AddOccurence(occ1);
             occ4.AddOccurence(occ2);
@@ -307,12 +307,12 @@ namespace QUADATO.Harness.ImportExport {
                         } else {
                             // In this branch the scale of the node's net matrix is kept and
                             // applied first, before the rotation and the 1000-scaled translation.
-                            Matrix4 scaleMat = parent.NetMatrix;
-                            Matrix4 scaleTrans = Matrix4.FromScale(scaleMat.Scale);
-                            Matrix4 matRotat = Matrix4.FromRotation(mat.Rotation);
+                            Matrix4 netMatrix = parent.NetMatrix;
+                            Matrix4 matScale = Matrix4.FromScale(netMatrix.Scale);
+                            Matrix4 matRot = Matrix4.FromRotation(mat.Rotation);
                             Vector3 vecTrans = mat.Translation;
                             Matrix4 matTransl = Matrix4.FromTranslation(1000 * vecTrans);
-                            child.Matrix = matTransl * matRotat * scaleTrans;
+                            child.Matrix = matTransl * matRot * matScale;
                         }
                         occ.AddOccurence(child);
                     }
@@ -339,11 +339,11 @@ namespace QUADATO.Harness.ImportExport {
             string tmpPath = FlexIOBase.BuildPath(
                                 FlexIOBase.GetPublicUsrHpDTempDir(),
                                 Guid.NewGuid().ToString());
-            string tmpPath2 = tmpPath + ".stp";
-            shape.Save(tmpPath2);
-            ExchangeModel m = new ExchangeModel(tmpPath2);
+            string stepPath = tmpPath + ".stp";
+            shape.Save(stepPath);
+            ExchangeModel m = new ExchangeModel(stepPath);
             _modelList.Add(m);
-            FlexIOBase.DeleteFile(tmpPath2, false);
+            FlexIOBase.DeleteFile(stepPath, false);
             return m;
         }
     }

@@ -62,8 +62,8 @@ namespace QUADATO.Harness.ImportExport
         // so no segment keys are used after this point.
         DestroySegment(segment);
       }
-      var segment2 = new Segment("?Include Library/vrml");
-      segment2.Delete();
+      var vrmlSegment = new Segment("?Include Library/vrml");
+      vrmlSegment.Delete();
 
       _nodeDict.Clear();
       root = _root;
@@ -261,17 +261,17 @@ namespace QUADATO.Harness.ImportExport
           Init();
           ReadHoopsExchange(path, out root, serializer, quality, unit);
         }
-        catch (System.AccessViolationException hex1)
+        catch (System.AccessViolationException accessViolation)
         {
-          GlobalExceptionHandler.RequestGracefulDeparture(hex1);
+          GlobalExceptionHandler.RequestGracefulDeparture(accessViolation);
         }
-        catch (System.StackOverflowException hex2)
+        catch (System.StackOverflowException stackOverflow)
         {
-          GlobalExceptionHandler.RequestGracefulDeparture(hex2);
+          GlobalExceptionHandler.RequestGracefulDeparture(stackOverflow);
         }
-        catch (System.Runtime.InteropServices.SEHException seHex)
+        catch (System.Runtime.InteropServices.SEHException sehException)
         {
-          GlobalExceptionHandler.RequestGracefulDeparture(seHex);
+          GlobalExceptionHandler.RequestGracefulDeparture(sehException);
         }
         finally
         {
